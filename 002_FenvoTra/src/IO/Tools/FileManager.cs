@@ -1,0 +1,228 @@
+using DiscUtils;
+using DiscUtils.Ntfs;
+using DiscUtils.Streams;
+using System;
+using System.IO;
+using FenvoTra.Raw.Tools;
+using FenvoTra.Utils;
+
+namespace FenvoTra.IO.Tools
+{
+    /// <summary>
+    /// Helpers that open images and NTFS volumes and rename files with checks.
+    /// </summary>
+    public class FileManager
+    {
+        private static readonly int ZERO = 0;
+
+        #region Public
+
+        /// <summary>
+        /// An empty or null extension counts as supported. The dot is optional and case is ignored.
+        /// </summary>
+        public static bool CheckImageExtension(string ext)
+        {
+            if (String.IsNullOrEmpty(ext))
+                return true;
+
+            if (!ext.StartsWith("."))
+                ext = "." + ext;
+
+            ext = ext.ToLower();
+
+            return ".raw".Equals(ext) || ".vhd".Equals(ext) || ".vhdx".Equals(ext);
+        }
+        /// <summary>
+        /// Tries VHD, then VHDX, and falls back to the whole stream as raw. Parser failures are
+        /// swallowed. The caller's position is restored whatever the outcome.
+        /// </summary>
+        public static Stream GetRawStream(Stream content)
+        {
+            if (content == null)
+                throw new ArgumentNullException("content", "Content stream is null");
+
+            long contentPosition = content.Position;
+            try
+            {
+                Stream rawStream = null;
+
+                try
+                {
+                    rawStream = RawTool.GetFromVhdStream(content);
+                }
+                catch { }
+
+                if (rawStream == null)
+                {
+                    try
+                    {
+                        rawStream = RawTool.GetFromVhdxStream(content);
+                    }
+                    catch { }
+                }
+
+                if (rawStream == null)
+                    rawStream = new SubStream(content, Ownership.None, ZERO, content.Length);
+
+                return rawStream;
+            }
+            finally { content.Position = contentPosition; }
+        }
+
+        public static Stream OpenRawStream(string path, FileMode mode, FileAccess access)
+        {
+            if (String.IsNullOrEmpty(path))
+                throw new ArgumentException("Path is null or empty", "path");
+
+            if (!File.Exists(path))
+                throw new FileNotFoundException("Path does not exist:" + path);
+
+            string ext        = Path.GetExtension(path);
+            bool   itIsNormal = CheckImageExtension(ext);
+
+            if (!itIsNormal)
+                throw new Exception("Unsupported image extension: " + ext);
+
+            Stream stream  = File.Open(path, mode, access, FileShare.Read);
+
+            // The zero-length first part owns the file stream, so disposing the concat also closes
+            // the file, even when the raw view does not own it.
+            SparseStream[] parts =
+            {
+                new SubStream(stream, Ownership.Dispose, Value.Zero, Value.Zero),
+                SparseStream.FromStream(GetRawStream(stream), Ownership.Dispose),
+            };
+            stream = new ConcatStream(Ownership.Dispose, parts);
+            return stream;
+        }
+
+        /// <summary>
+        /// A negative length means "to the end of content"; zero is rejected. A SubStream is used
+        /// only when the range stops short of the end.
+        /// </summary>
+        public static NtfsFileSystem OpenNtfsFileSystem(Stream content, long offset, long length)
+        {
+            if (content == null)
+                throw new ArgumentNullException("content", "Content stream is null");
+
+            if (offset < ZERO)
+                throw new ArgumentException("Offset can not be < " + ZERO, "offset");
+
+            if (length == ZERO)
+                throw new ArgumentException("Length can not be = " + ZERO, "length");
+
+            long contentLength = content.Length;
+            if (offset > contentLength)
+                throw new ArgumentException("Offset can not be > content size: " + offset + " > " + contentLength);
+
+            // Runs after the offset check, so the derived length is never negative.
+            if (length < ZERO)
+                length = contentLength - offset;
+
+            long contentSize = offset + length;
+            if (contentSize > contentLength)
+                throw new ArgumentException("Offset + length > content size: " + contentSize + " > " + contentLength);
+
+            NtfsFileSystem ntfs;
+            Stream streamToUse;
+
+            if (contentSize < contentLength)
+                streamToUse = new SubStream(content, offset, length);
+            else
+                streamToUse = content;
+
+            ntfs = new NtfsFileSystem(streamToUse);
+
+            return ntfs;
+        }
+
+        public static Stream OpenFileFromNtfs(NtfsFileSystem ntfs, string path, FileMode mode, FileAccess access)
+        {
+            if (ntfs == null)
+                throw new ArgumentNullException("ntfs", "NTFS filesystem is null");
+
+            if (String.IsNullOrEmpty(path))
+                throw new ArgumentException("Path is null or empty", "path");
+
+            // Hidden and system files are made visible so FileExists can find them. This changes
+            // options on the caller's file system object.
+            ntfs.NtfsOptions.HideHiddenFiles = false;
+            ntfs.NtfsOptions.HideSystemFiles = false;
+
+            if (!ntfs.FileExists(path))
+                throw new FileNotFoundException("Path not found", path);
+
+            Stream stream = ntfs.OpenFile(path, mode, access);
+            return stream;
+        }
+
+        /// <summary>
+        /// Replaces the extension and keeps the directory only for rooted paths; for relative paths
+        /// the directory part is dropped.
+        /// </summary>
+        public static String GetPathWithExtension(string path, string ext)
+        {
+            if (String.IsNullOrEmpty(path))
+                throw new ArgumentException("Path is null or empty", "path");
+
+            if (String.IsNullOrEmpty(ext))
+                ext = String.Empty;
+            else if (!ext.StartsWith("."))
+                ext = "." + ext;
+
+            string res;
+            bool   isPathRooted = Path.IsPathRooted(path);
+
+            string fileName     = Path.GetFileNameWithoutExtension(path);
+
+            if (isPathRooted)
+            {
+                string dir = Path.GetDirectoryName(path);
+                res = dir + Path.DirectorySeparatorChar + fileName + ext;
+            }
+            else
+                res = fileName + ext;
+
+            return res;
+        }
+
+        public static string ChangePathExtension(string path, string ext)
+        {
+            if (String.IsNullOrEmpty(path))
+                throw new ArgumentException("Path is null or empty", "path");
+
+            FileInfo fi = new FileInfo(path);
+            if (!fi.Exists)
+                throw new FileNotFoundException("Path does not exist: " + path);
+
+            string newPath = GetPathWithExtension(path, ext);
+
+            if (File.Exists(newPath))
+                throw new IOException("Path already exist: " + newPath);
+
+            fi.MoveTo(newPath);
+
+            return newPath;
+        }
+
+        public static void MovePath(string path, string newPath)
+        {
+            if (String.IsNullOrEmpty(path))
+                throw new ArgumentException("Path is null or empty", "path");
+
+            if (String.IsNullOrEmpty(newPath))
+                throw new ArgumentException("New path is null or empty", "newPath");
+
+            FileInfo fi = new FileInfo(path);
+            if (!fi.Exists)
+                throw new FileNotFoundException("Path does not exist: " + path);
+
+            if (File.Exists(newPath))
+                throw new IOException("New path already exist: " + newPath);
+
+            fi.MoveTo(newPath);
+        }
+
+        #endregion Public
+    }
+}

@@ -1,0 +1,83 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace FenvoTra.Registry.DefaultBoot
+{
+    public static class RegistryControlSetExtend
+    {
+        /// <summary>
+        /// Extends the control set of given RegKeyNames if necessary
+        /// </summary>
+        /// <param name="regContent">stream of SYSTEM hive raw content</param>
+        /// <param name="regKeys">List of registry keys to modify with this class</param>
+        public static List<RegistryKeyValue> GetExtendedKeysList(Stream regContent, List<RegistryKeyValue> regKeys)
+        {
+            if (regContent == null)
+                throw new ArgumentNullException("RegContent must not be null", "regContent");
+            if (regKeys == null)
+                throw new ArgumentNullException("RegKeys must not be null", "regKeys");
+            if (regKeys.Count < 1)
+                throw new ArgumentException("RegKeys must not be empty", "regKeys");
+            Finder defBootControlSetFinder = new Finder();
+            return GetExtendedKeysList(
+                defBootControlSetFinder.FindDefaultRegistryNamespaces(regContent),
+                regKeys);
+        }
+
+        /// <summary>
+        /// Duplicates entries whose first level contains controlset001 for every given prefix (if it does not exist)
+        /// with 'Start' : '0' value
+        /// </summary>
+        /// <param name="prefixesList">Prefixes e.g. of ControlSet001</param>
+        /// <param name="regKeys">Input is not null and not empty</param>
+        public static List<RegistryKeyValue> GetExtendedKeysList(List<string> prefixesList, List<RegistryKeyValue> regKeys)
+        {
+            if (prefixesList == null)
+                throw new ArgumentNullException("Prefixes list must not be null", "prefixesList");
+            if (prefixesList.Count < 1)
+                throw new ArgumentException("Prefixes list must not be empty", "prefixesList");
+            if (regKeys == null)
+                throw new ArgumentNullException("RegKeys must not be null or empty", "regKeys");
+            if (regKeys.Count < 1)
+                throw new ArgumentException("RegKeys must not be empty", "regKeys");
+
+            List<string> newRegKeys = new List<string>();
+            if (prefixesList.Count > 1)
+            {
+
+                foreach (RegistryKeyValue regKey in regKeys)
+                {
+                    string regKeyName = regKey.RegKeyName;
+                    // IndexOf returns -1 for a name with no separator, and Substring then throws.
+                    if (regKeyName.Substring(0, regKeyName.IndexOf(@"\")).ToLower().Contains("controlset001"))
+                    {
+                        foreach (var prefix in prefixesList) newRegKeys.Add(ChangePrefix(regKeyName, prefix));
+                    }
+                }
+
+                foreach (string newRegKeyName in newRegKeys)
+                {
+                    bool restrict = false;
+                    foreach (RegistryKeyValue regKeyValue in regKeys) if (regKeyValue.RegKeyName.ToLower() == newRegKeyName.ToLower()) restrict = true;
+                    // The added copies always set Start to 0, whatever value name the source entry
+                    // used, and are skipped if the same path is already present, ignoring case.
+                    if (!restrict) regKeys.Add(new RegistryKeyValue(newRegKeyName, "Start", 0));
+                }
+            }
+            return regKeys;
+        }
+
+        private static string ChangePrefix(string regKeyName, string regKeyNamePrefix)
+        {
+            if (string.IsNullOrEmpty(regKeyName))
+                throw new ArgumentNullException("regKeyName must not be null or empty", "regKeyName");
+            if (string.IsNullOrEmpty(regKeyNamePrefix))
+                throw new ArgumentNullException("regKeyNamePrefix must not be null or empty", "regKeyNamePrefix");
+            // Keeps everything from the first separator on, so "ControlSet001\Services\x" with
+            // prefix "ControlSet002" becomes "ControlSet002\Services\x".
+            regKeyName = regKeyName.Substring(regKeyName.IndexOf(@"\"), regKeyName.Length - regKeyName.IndexOf(@"\"));
+            return regKeyNamePrefix + regKeyName;
+        }
+    }
+}
