@@ -41,7 +41,7 @@ namespace DorreTor.Commands
 
             // If wrapping fails, the virtual disk is disposed so its file handle is not left open.
             // Once wrapped, disposing the returned stream disposes the virtual disk.
-            return Execute.DisposeOnException(DiscUtils.VirtualDisk.OpenDisk(imagePath, FileAccess.ReadWrite), (virtualDisk) =>
+            return FenvoTra.Common.Execute.DisposeOnException(DiscUtils.VirtualDisk.OpenDisk(imagePath, FileAccess.ReadWrite), (virtualDisk) =>
                     /* ParentStream: if DISPOSE is called on parent stream then reference referenced(original) object and call its DISPOSE to release file handler */
                     new ParentStream(virtualDisk.Content, false, () => virtualDisk.Dispose())
                 );
@@ -60,7 +60,7 @@ namespace DorreTor.Commands
 
             // OpenOrCreate reuses an existing snapshot file and keeps its blocks. Disposing the
             // SnapStream closes this file, but the raw stream passed in stays with the caller.
-            return Execute.DisposeOnException(File.Open(snapshotPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read), (writer) =>
+            return FenvoTra.Common.Execute.DisposeOnException(File.Open(snapshotPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read), (writer) =>
                     new SnapStream(rawDiskStream, writer, false, snapshotBlockSize, () => writer.Dispose())
                 );
         }
@@ -150,9 +150,9 @@ namespace DorreTor.Commands
         /// </summary>
         private void addDiskPath(ISCSISimpleServer server, String path, Int32 sectorSize, String snapshotPath = null, Int32 snapshotBlockSize = DEFAULT_SNAP_BLOCK_SIZE)
         {
-            Execute.DisposeOnException(this.getRawDiskStream(path), (rawDiskStream) =>
+            FenvoTra.Common.Execute.DisposeOnException(this.getRawDiskStream(path), (rawDiskStream) =>
             {
-                Execute.DisposeOnException(this.getSnapshotStream(rawDiskStream, snapshotPath, snapshotBlockSize), (snapshotStream) =>
+                FenvoTra.Common.Execute.DisposeOnException(this.getSnapshotStream(rawDiskStream, snapshotPath, snapshotBlockSize), (snapshotStream) =>
                 {
                     /* Check for metadata (path is same as image path + extension) */
                     editRegistryKeys(FileManager.GetPathWithExtension(path, ".met"), snapshotStream);

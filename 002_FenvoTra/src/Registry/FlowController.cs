@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using ISCSIStandard;
 using DiscUtils;
 using DiscUtils.Ntfs;
 using DiscUtils.Streams;
@@ -53,7 +52,7 @@ namespace FenvoTra.Registry
                 if (partition == null) continue;
                 using (SparseStream partitionStream = partition.Open())
                 {
-                    foreach (FileSystemInfo fsystem in FileSystemManager.DetectFileSystems(partitionStream))
+                    foreach (DiscUtils.FileSystemInfo fsystem in FileSystemManager.DetectFileSystems(partitionStream))
                     {
                         if (!"ntfs".Equals(fsystem.Name, StringComparison.InvariantCultureIgnoreCase)) continue;
                         using (NtfsFileSystem ntfsFs = new NtfsFileSystem(partitionStream))

@@ -1,5 +1,4 @@
 using DiscUtils.Registry;
-using ISCSIStandard;
 using System;
 using System.Collections.Generic;
 using System.IO;
