@@ -157,8 +157,8 @@ namespace FenvoTra.IO.Tools
         }
 
         /// <summary>
-        /// Replaces the extension and keeps the directory only for rooted paths; for relative paths
-        /// the directory part is dropped.
+        /// Replaces the extension and keeps the directory of any path that has one; a bare file
+        /// name stays a bare file name.
         /// </summary>
         public static String GetPathWithExtension(string path, string ext)
         {
@@ -171,13 +171,12 @@ namespace FenvoTra.IO.Tools
                 ext = "." + ext;
 
             string res;
-            bool   isPathRooted = Path.IsPathRooted(path);
+            string dir          = Path.GetDirectoryName(path);
 
             string fileName     = Path.GetFileNameWithoutExtension(path);
 
-            if (isPathRooted)
+            if (!String.IsNullOrEmpty(dir))
             {
-                string dir = Path.GetDirectoryName(path);
                 res = dir + Path.DirectorySeparatorChar + fileName + ext;
             }
             else

@@ -60,8 +60,9 @@ namespace FenvoTra.Raw.Tools
                 catch
                 {
                     // This renames the file back to its raw path, but only when it was renamed at
-                    // the start of this call.
+                    // the start of this call, and then rethrows.
                     if (testFirst) FenvoTra.IO.Tools.FileManager.MovePath(vhdPath, rawPath);
+                    throw;
                 }
             }
             else
@@ -119,8 +120,9 @@ namespace FenvoTra.Raw.Tools
                 catch
                 {
                     // This renames the file back to its VHD path, but only when it was renamed at
-                    // the start of this call.
+                    // the start of this call, and then rethrows.
                     if (testFirst) FenvoTra.IO.Tools.FileManager.MovePath(rawPath, vhdPath);
+                    throw;
                 }
             }
             else
@@ -176,6 +178,7 @@ namespace FenvoTra.Raw.Tools
                 catch
                 {
                     if (testFirst) FenvoTra.IO.Tools.FileManager.MovePath(vhdxPath, rawPath);
+                    throw;
                 }
             }
             else
