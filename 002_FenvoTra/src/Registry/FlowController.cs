@@ -40,6 +40,7 @@ namespace FenvoTra.Registry
         {
             // Registers the file system drivers so that DetectFileSystems can recognise NTFS.
             DiscUtils.Setup.SetupHelper.RegisterAssembly(typeof(FileSystemManager).Assembly);
+            DiscUtils.Setup.SetupHelper.RegisterAssembly(typeof(NtfsFileSystem).Assembly);
             exceptions = null;
             VolumeManager volMgr = new VolumeManager(rawDiskStream);
             LogicalVolumeInfo[] logicalVolumes = volMgr.GetLogicalVolumes();
@@ -165,9 +166,10 @@ namespace FenvoTra.Registry
             {
                 if (Directory.Exists(imagePath))
                 {
-                    // Leading separators are stripped so the join does not produce a doubled
-                    // separator.
+                    // The hive path's backslashes become the platform separator, and leading
+                    // separators are stripped so the join does not produce a doubled separator.
                     if (!imagePath.EndsWith(Path.DirectorySeparatorChar.ToString())) imagePath += Path.DirectorySeparatorChar.ToString();
+                    registryPath = registryPath.Replace('\\', Path.DirectorySeparatorChar);
                     while (registryPath.StartsWith(Path.DirectorySeparatorChar.ToString())) registryPath = registryPath.Substring(Value.One);
                     registryPath = imagePath + registryPath;
                     return EditRegistryKeysFromMetadata(metadataFs, null, registryPath);
