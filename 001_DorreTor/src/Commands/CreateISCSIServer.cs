@@ -38,6 +38,8 @@ namespace DorreTor.Commands
             // DiscUtils only recognises disk formats whose assemblies are registered, so this must
             // run before OpenDisk.
             DiscUtils.Setup.SetupHelper.RegisterAssembly(typeof(DiscUtils.VirtualDiskManager).Assembly);
+            DiscUtils.Setup.SetupHelper.RegisterAssembly(typeof(DiscUtils.Vhd.Disk).Assembly);
+            DiscUtils.Setup.SetupHelper.RegisterAssembly(typeof(DiscUtils.Vhdx.DiskImageFile).Assembly);
 
             // If wrapping fails, the virtual disk is disposed so its file handle is not left open.
             // Once wrapped, disposing the returned stream disposes the virtual disk.
