@@ -98,7 +98,7 @@ namespace FenvoTra.IO.Tools
 
         /// <summary>
         /// A negative length means "to the end of content"; zero is rejected. A SubStream is used
-        /// only when the range stops short of the end.
+        /// unless the range is the whole content.
         /// </summary>
         public static NtfsFileSystem OpenNtfsFileSystem(Stream content, long offset, long length)
         {
@@ -126,7 +126,7 @@ namespace FenvoTra.IO.Tools
             NtfsFileSystem ntfs;
             Stream streamToUse;
 
-            if (contentSize < contentLength)
+            if (offset > ZERO || contentSize < contentLength)
                 streamToUse = new SubStream(content, offset, length);
             else
                 streamToUse = content;
