@@ -55,15 +55,14 @@ namespace DiscUtils.Vhdx
         }
 
         /// <summary>
-        /// The valid copy of two, or with both valid the one chosen by better.
+        /// The first valid one of the two copies of a structure.
         /// </summary>
-        private static byte[] readValid(Stream stream, long offset, int size, string signature, Func<byte[], byte[], byte[]> better)
+        private static byte[] readValid(Stream stream, long offset, int size, string signature)
         {
-            byte[] first = readAt(stream, offset, size), second = readAt(stream, offset + Utils.TABLE_SIZE, size);
-            bool firstValid = isValid(first, signature), secondValid = isValid(second, signature);
-            if (firstValid && secondValid) return better(first, second);
-            if (firstValid) return first;
-            if (secondValid) return second;
+            byte[] first = readAt(stream, offset, size);
+            if (isValid(first, signature)) return first;
+            byte[] second = readAt(stream, offset + Utils.TABLE_SIZE, size);
+            if (isValid(second, signature)) return second;
             throw new IOException("VHDX has no valid '" + signature + "' structure");
         }
 
@@ -73,10 +72,9 @@ namespace DiscUtils.Vhdx
             if (stream.Length < Utils.REGION_TABLE1_OFFSET + 2 * Utils.TABLE_SIZE || Encoding.ASCII.GetString(readAt(stream, 0, 8)) != "vhdxfile")
                 throw new IOException("Not a VHDX file");
 
-            // Only checked: the current header is the valid one with the higher sequence number.
-            readValid(stream, Utils.HEADER1_OFFSET, Utils.HEADER_SIZE, "head",
-                (a, b) => BinaryPrimitives.ReadUInt64LittleEndian(a.AsSpan(8)) >= BinaryPrimitives.ReadUInt64LittleEndian(b.AsSpan(8)) ? a : b);
-            byte[] table = readValid(stream, Utils.REGION_TABLE1_OFFSET, Utils.TABLE_SIZE, "regi", (a, b) => a);
+            // Nothing is read from the headers: one of them must be valid.
+            readValid(stream, Utils.HEADER1_OFFSET, Utils.HEADER_SIZE, "head");
+            byte[] table = readValid(stream, Utils.REGION_TABLE1_OFFSET, Utils.TABLE_SIZE, "regi");
 
             RegionInfo bat = null, metadata = null;
             uint count = BinaryPrimitives.ReadUInt32LittleEndian(table.AsSpan(8));
