@@ -32,11 +32,11 @@ namespace DiscUtils.Registry
         public RegistryKey Root { get; private set; }
 
         /// <summary>
-        /// File position of the data of the cell at cellOffset, plus at.
+        /// File position of the data of the cell at cellOffset.
         /// </summary>
-        internal int Position(uint cellOffset, int at)
+        internal int Position(uint cellOffset)
         {
-            return BINS_OFFSET + (int)cellOffset + 4 + at;
+            return BINS_OFFSET + (int)cellOffset + 4;
         }
 
         internal uint ReadUInt32(int position, int at)

@@ -18,7 +18,7 @@ namespace DiscUtils.Registry
         internal RegistryKey(RegistryHive hive, uint cellOffset, string parentPath)
         {
             _hive = hive;
-            _nk = hive.Position(cellOffset, 0);
+            _nk = hive.Position(cellOffset);
             if (hive.ReadString(_nk, 2, true) != "nk") throw new IOException("Not a key node at cell " + cellOffset);
 
             // The root's path is empty, so its subkeys' paths start with their own names.
@@ -57,7 +57,7 @@ namespace DiscUtils.Registry
         /// </summary>
         private void addSubKeys(uint listOffset, List<RegistryKey> result)
         {
-            int list = _hive.Position(listOffset, 0);
+            int list = _hive.Position(listOffset);
             string kind = _hive.ReadString(list, 2, true);
             int count = _hive.ReadUInt16(list, 2);
             int step;
@@ -80,10 +80,10 @@ namespace DiscUtils.Registry
         {
             int count = ValueCount;
             if (count < 1) return -1;
-            int list = _hive.Position(_hive.ReadUInt32(_nk, 0x28), 0);
+            int list = _hive.Position(_hive.ReadUInt32(_nk, 0x28));
             for (int i = 0; i < count; i++)
             {
-                int vk = _hive.Position(_hive.ReadUInt32(list, i * 4), 0);
+                int vk = _hive.Position(_hive.ReadUInt32(list, i * 4));
                 string valueName = _hive.ReadString(vk + 0x14, _hive.ReadUInt16(vk, 0x02), (_hive.ReadUInt16(vk, 0x10) & 1) != 0);
                 if (string.Equals(valueName, name ?? string.Empty, StringComparison.OrdinalIgnoreCase)) return vk;
             }
@@ -98,7 +98,7 @@ namespace DiscUtils.Registry
         {
             uint rawSize = _hive.ReadUInt32(vk, 0x04);
             size = (int)(rawSize & 0x7FFFFFFF);
-            return (rawSize & 0x80000000) != 0 ? vk + 0x08 : _hive.Position(_hive.ReadUInt32(vk, 0x08), 0);
+            return (rawSize & 0x80000000) != 0 ? vk + 0x08 : _hive.Position(_hive.ReadUInt32(vk, 0x08));
         }
 
         /// <summary>
