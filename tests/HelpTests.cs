@@ -1,3 +1,4 @@
+using DorreTor.Default;
 using Xunit;
 
 namespace Tests
@@ -47,6 +48,15 @@ namespace Tests
 
             Assert.Contains("Param: imagePath", output);
             Assert.True(output.IndexOf("[missing.raw]") < output.IndexOf("ERROR: Image path does not exist"));
+        }
+
+        [Fact]
+        public void NoArgumentsGiveAnEmptyResultWhenNoParameterIsRequired()
+        {
+            DefaultParser.Initialize();
+            DefaultParser.AddNonRequiredParameters();
+
+            Assert.Empty(DefaultParameters.Set(DefaultParser.Parser, new string[0]).Dictionary);
         }
 
         [Fact]

@@ -204,7 +204,8 @@ namespace DorreTor.ParserTool
       }
 
       _RestoreRequiredIndexes();
-      Result result = null;
+      // An empty argument list gives an empty Result, not null.
+      Result result = new Result();
 
       int index;
       foreach (var arg in args)
@@ -234,7 +235,7 @@ namespace DorreTor.ParserTool
         bool newParam;
         // Only the first appearance of a required parameter crosses it out, so a repeat does not
         // look up an index that was already replaced.
-        if (result != null && result.IsNameSet(param.Name)) newParam = false;
+        if (result.IsNameSet(param.Name)) newParam = false;
         else newParam = true;
 
         // A switch must be written without "=", and a value parameter with it; "--in-path" alone
@@ -242,7 +243,6 @@ namespace DorreTor.ParserTool
         if (param.Switchable && index > Value.Invalid) throw new Exception("Switch parameter required: " + param.Name);
         if (!param.Switchable && index == Value.Invalid) throw new Exception("Value parameter required: " + param.Name);
 
-        if (result == null) result = new Result();
         // A switch stores null, which SetValue turns into an empty value list, so presence is
         // tested with IsNameSet.
         if (param.Greedy) result.AddValue(param.Name, arg.Substring(index + Value.One));
