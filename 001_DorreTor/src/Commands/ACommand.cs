@@ -48,8 +48,8 @@ namespace DorreTor.Commands
           {
             var obj = pair.Value[i];
             if (obj != null) Console.Write(i == Value.Zero ? "[" + obj + "]" : " ," + "[" + obj + "]");
-            Console.WriteLine();
           }
+          Console.WriteLine();
         }
       }
 
