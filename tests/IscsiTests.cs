@@ -121,6 +121,7 @@ namespace Tests
             byte[] expected = (byte[])original.Clone();
             expected[600] = 1;
             expected[601] = 2;
+            expected[1990] = 3;
 
             using (SnapStream snap = new SnapStream(baseStream, store, true, 512))
             {
@@ -130,9 +131,16 @@ namespace Tests
 
                 snap.Position = 600;
                 snap.Write(new byte[] { 1, 2 }, 0, 2);
+                // The last block holds only 464 bytes of the base.
+                snap.Position = 1990;
+                snap.Write(new byte[] { 3 }, 0, 1);
+
+                snap.Position = 1000;
+                Assert.Equal(1000, snap.Read(new byte[4096], 0, 4096));
+                Assert.Equal(0, snap.Read(new byte[10], 0, 10));
             }
-            // Signature, block size, four table entries, then the one copied block.
-            Assert.Equal(15 + 4 + 4 * 8 + 512, store.Length);
+            // Signature, block size, four table entries, then the two copied blocks.
+            Assert.Equal(15 + 4 + 4 * 8 + 2 * 512, store.Length);
             Assert.Equal(original, baseStream.ToArray());
 
             using (SnapStream again = new SnapStream(baseStream, store, true, 1024))

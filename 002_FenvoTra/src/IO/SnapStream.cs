@@ -244,7 +244,8 @@ namespace FenvoTra.IO
                     int rest = _blockSize - positionInBlock - count;
                     byte[] temp = new byte[rest];
                     int read = StreamTool.ReadBlock(BaseStream, temp, 0, rest);
-                    Guard.IsTrue(read == rest);
+                    // Only the last block may end past the base; its missing tail stays zero.
+                    Guard.IsTrue(read == rest || blockNumber == _blockCount - 1);
 
                     _writer.Write(temp, 0, rest);
                 }
@@ -332,6 +333,8 @@ namespace FenvoTra.IO
         public override int Read(byte[] buffer, int offset, int count)
         {
             long startPosition       = this.Position;
+            // A read stops at the end of the base, so it returns a short count there.
+            if (count > _size - startPosition) count = (int)Math.Max(0, _size - startPosition);
             long blockStartNumber    = startPosition / _blockSize;
             // Count of blocks touched by [Position, Position + count). Example: Position 500,
             // count 100, block 512 gives 2 - 0 = 2.
