@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Numerics;
 using FenvoTra.IO.Tools;
 using FenvoTra.Raw.Tools;
 using Xunit;
@@ -80,6 +81,30 @@ namespace Tests
             Assert.Equal(MiB + 512, info.DiskSize);
             Assert.Equal(MiB + 512, RawTool.GetRawSizeFromVhdxHeader(header, out long offset));
             Assert.Equal(header.Length, offset);
+        }
+
+        [Fact]
+        public void RawCopyStartsAtThePayloadWhateverTheRegionOrder()
+        {
+            byte[] raw = Helpers.Random(4096);
+            MemoryStream vhdx = new MemoryStream();
+            using (Stream virtualVhdx = RawTool.GetVhdxStream(new MemoryStream(raw))) virtualVhdx.CopyTo(vhdx);
+            byte[] file = vhdx.GetBuffer();
+            // Both region tables list the BAT first and the metadata, which ends before the BAT, last.
+            for (int table = 192 * 1024; table <= 256 * 1024; table += 64 * 1024)
+            {
+                byte[] metadata = file[(table + 16)..(table + 48)];
+                Array.Copy(file, table + 48, file, table + 16, 32);
+                metadata.CopyTo(file, table + 48);
+                uint crc = 0xFFFFFFFF;
+                for (int i = 0; i < 64 * 1024; i += 4) crc = BitOperations.Crc32C(crc, i == 4 ? 0u : BitConverter.ToUInt32(file, table + i));
+                BitConverter.GetBytes(~crc).CopyTo(file, table + 4);
+            }
+            MemoryStream back = new MemoryStream();
+
+            RawTool.CreateFromVhdxStream(vhdx, back);
+
+            Assert.Equal(raw, back.ToArray());
         }
 
         [Fact]

@@ -456,9 +456,8 @@ namespace FenvoTra.Raw.Tools {
                 DiscUtils.Vhdx.DiskImageFileInfo info = new DiscUtils.Vhdx.DiskImageFile(vhdxContent).Information;
                 long contentOffset = Value.Zero;
                 long contentLength = info.DiskSize;
-                // The raw data is taken to start right after the last region in the table. With an
-                // empty table it starts at zero.
-                foreach (DiscUtils.Vhdx.RegionInfo region in info.RegionTable) contentOffset = region.FileOffset + region.Length;
+                // The raw data starts at the first payload block, as GetFromVhdxStream reads it.
+                DiscUtils.Vhdx.Utils.GetRawSize(vhdxContent, out contentOffset);
 
                 if (content.Length > contentLength) content.SetLength(contentLength);
 
