@@ -92,30 +92,34 @@ namespace Tests
         }
 
         /// <summary>
-        /// A 16 MiB raw disk holding an NTFS volume with the fixture hive at HivePath; with
-        /// partitioned, the volume is the one MBR partition from PartitionFirstSector.
+        /// A 16 MiB raw disk holding NTFS volumes with the fixture hive at HivePath; with
+        /// partitioned, the volumes are MBR partitions of equal size from PartitionFirstSector,
+        /// else the one volume is the whole disk.
         /// </summary>
-        public static void BuildImage(string path, bool partitioned)
+        public static void BuildImage(string path, bool partitioned, int volumes = 1)
         {
             using (FileStream disk = File.Create(path))
             {
                 long size = 16L * 1024 * 1024;
                 disk.SetLength(size);
                 Geometry geometry = Geometry.FromCapacity(size);
-                long first = 0, count = size / 512;
-                Stream volume = disk;
-                if (partitioned)
+                BiosPartitionTable table = partitioned ? BiosPartitionTable.Initialize(disk, geometry) : null;
+                long count = partitioned ? (size / 512 - PartitionFirstSector) / volumes : size / 512;
+                for (int i = 0; i < volumes; i++)
                 {
-                    BiosPartitionTable table = BiosPartitionTable.Initialize(disk, geometry);
-                    count = size / 512 - PartitionFirstSector;
-                    table.CreatePrimaryBySector(PartitionFirstSector, PartitionFirstSector + count - 1, BiosPartitionTypes.Ntfs, true);
-                    first = PartitionFirstSector;
-                    volume = new SubStream(disk, first * 512, count * 512);
-                }
-                using (NtfsFileSystem ntfs = NtfsFileSystem.Format(volume, "Test", geometry, first, count))
-                {
-                    ntfs.CreateDirectory(@"Windows\System32\config");
-                    using (Stream hive = ntfs.OpenFile(HivePath, FileMode.Create)) hive.Write(Hive, 0, Hive.Length);
+                    long first = 0;
+                    Stream volume = disk;
+                    if (partitioned)
+                    {
+                        first = PartitionFirstSector + i * count;
+                        table.CreatePrimaryBySector(first, first + count - 1, BiosPartitionTypes.Ntfs, i == 0);
+                        volume = new SubStream(disk, first * 512, count * 512);
+                    }
+                    using (NtfsFileSystem ntfs = NtfsFileSystem.Format(volume, "Test", geometry, first, count))
+                    {
+                        ntfs.CreateDirectory(@"Windows\System32\config");
+                        using (Stream hive = ntfs.OpenFile(HivePath, FileMode.Create)) hive.Write(Hive, 0, Hive.Length);
+                    }
                 }
             }
         }

@@ -37,6 +37,40 @@ namespace Tests
         }
 
         [Fact]
+        public void EveryVolumeHoldingTheHiveIsEdited()
+        {
+            using (TempDir dir = new TempDir())
+            {
+                Helpers.BuildImage(dir["disk.raw"], true, 2);
+                File.WriteAllText(dir["m.json"], Helpers.Metadata);
+
+                string output = Helpers.Run("edit-registry", "--metadata-path=" + dir["m.json"], "--image-path=" + dir["disk.raw"]);
+
+                Assert.Contains(@"ControlSet001\services\atapi FoundAndUpdated", output);
+                using (FileStream image = File.OpenRead(dir["disk.raw"]))
+                    Assert.Equal(0, Helpers.HiveValue(Helpers.ReadHive(image, true), @"ControlSet001\Services\atapi", "Start"));
+            }
+        }
+
+        [Fact]
+        public void KeysOutsideTheControlSetsAndTwoValuesOfOneKey()
+        {
+            using (TempDir dir = new TempDir())
+            {
+                string config = Path.Combine(dir.Path, "Windows", "System32", "config");
+                Directory.CreateDirectory(config);
+                File.WriteAllBytes(Path.Combine(config, "SYSTEM"), Helpers.Hive);
+                File.WriteAllText(dir["m.json"], Helpers.Metadata.Replace("'Start'}]}", @"'Start'},
+                    {'Key':'HKEY_LOCAL_MACHINE\\SYSTEM\\Select','Value':'Current'},{'Key':'HKEY_LOCAL_MACHINE\\SYSTEM\\Select','Value':'Default'}]}"));
+
+                string output = Helpers.Run("edit-registry", "--metadata-path=" + dir["m.json"], "--image-path=" + dir.Path);
+
+                Assert.Contains("Select FoundAndUpdated", output);
+                Assert.Contains(@"ControlSet002\services\atapi FoundAndUpdated", output);
+            }
+        }
+
+        [Fact]
         public void SystemPartitionFromMetadataIsEdited()
         {
             using (TempDir dir = new TempDir())

@@ -66,9 +66,9 @@ namespace FenvoTra.Registry
                                 if (_exceptions != null) allExceptions.AddRange(_exceptions);
                                 if (edits != null)
                                 {
-                                    // Add throws on a duplicate key, so a second volume that holds
-                                    // the same key path stops the scan with an ArgumentException.
-                                    foreach (KeyValuePair<string, EEditRegistryResult> e in edits) allEdits.Add(e.Key, e.Value);
+                                    // A second volume that holds the same key path replaces the
+                                    // result of the first.
+                                    foreach (KeyValuePair<string, EEditRegistryResult> e in edits) allEdits[e.Key] = e.Value;
                                 }
                             }
                             catch (Exception ex)

@@ -109,9 +109,9 @@ namespace FenvoTra.Registry
                     try
                     {
                         edited = editRegistryKey(regKey, hive);
-                        // Add throws on a repeated key name; that is caught and reported as an
-                        // error for the key.
-                        retVal.Add(regKey.RegKeyName, edited);
+                        // A repeated key name, with another value under the same key, keeps the
+                        // later result.
+                        retVal[regKey.RegKeyName] = edited;
                     }
                     catch (Exception e)
                     {

@@ -49,8 +49,8 @@ namespace FenvoTra.Registry.DefaultBoot
                 foreach (RegistryKeyValue regKey in regKeys)
                 {
                     string regKeyName = regKey.RegKeyName;
-                    // IndexOf returns -1 for a name with no separator, and Substring then throws.
-                    if (regKeyName.Substring(0, regKeyName.IndexOf(@"\")).ToLower().Contains("controlset001"))
+                    // A name with no separator is all first level.
+                    if (regKeyName.Split('\\')[0].ToLower().Contains("controlset001"))
                     {
                         foreach (var prefix in prefixesList) newRegKeys.Add(ChangePrefix(regKeyName, prefix));
                     }
@@ -75,8 +75,9 @@ namespace FenvoTra.Registry.DefaultBoot
             if (string.IsNullOrEmpty(regKeyNamePrefix))
                 throw new ArgumentNullException("regKeyNamePrefix must not be null or empty", "regKeyNamePrefix");
             // Keeps everything from the first separator on, so "ControlSet001\Services\x" with
-            // prefix "ControlSet002" becomes "ControlSet002\Services\x".
-            regKeyName = regKeyName.Substring(regKeyName.IndexOf(@"\"), regKeyName.Length - regKeyName.IndexOf(@"\"));
+            // prefix "ControlSet002" becomes "ControlSet002\Services\x"; a name with no separator
+            // becomes the prefix alone.
+            regKeyName = regKeyName.Substring(regKeyName.Split('\\')[0].Length);
             return regKeyNamePrefix + regKeyName;
         }
     }
