@@ -229,6 +229,7 @@ namespace FenvoTra.Common
             // Join waits for the thread to finish, so result and exception are final when read
             // below.
             thread.Join();
+            completeEvent.Dispose();
 
             if (isCompleted)
                 throw new Exception("WAIT_TIMEOUT");

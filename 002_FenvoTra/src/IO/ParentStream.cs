@@ -21,6 +21,8 @@ namespace FenvoTra.IO {
                 },
                 () => {
                     if (_disposeAction != null) _disposeAction.Invoke();
+                    // Cleared so a second dispose does not run it again.
+                    _disposeAction = null;
                 },
                 () => {
                     // The inner reference is kept when left open, so BaseStream still returns it

@@ -15,7 +15,7 @@ namespace FenvoTra.Registry
         public RegEditor(Stream registryContent, IEnumerable<RegistryKeyValue> newKeyValues)
         {
             RegistryContent = registryContent ?? throw new ArgumentException("Registry content is null", "registryContent");
-            NewKeyValues = newKeyValues ?? throw new ArgumentNullException("Key-value enumerator is null", "newKeyValues");
+            NewKeyValues = newKeyValues ?? throw new ArgumentNullException("newKeyValues", "Key-value enumerator is null");
         }
 
         private bool forceEdit;

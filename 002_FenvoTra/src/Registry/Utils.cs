@@ -16,7 +16,7 @@ namespace FenvoTra.Registry
         /// <returns>Logical value of .MoveNext() method if there is no exception</returns>
         internal static bool MoveNextOverride(IEnumerator<RegistryKey> subKey)
         {
-            if (subKey == null) throw new ArgumentNullException("Subkey enumerator must not be null", "subKey");
+            if (subKey == null) throw new ArgumentNullException("subKey", "Subkey enumerator must not be null");
             bool retVal;
             try
             { retVal = subKey.MoveNext(); }

@@ -47,9 +47,8 @@ namespace FenvoTra.IO.Listener
                     return;
 
                 transferred = value;
-                // With size 0 this divides by zero in float, and the byte cast of the result is
-                // not defined.
-                percent     = (byte)((((float)transferred) / ((float)size))  * 100f);
+                // A zero size counts as complete, as in Size.
+                percent     = (byte)(size == Value.Zero ? 100 : (((float)transferred) / ((float)size))  * 100f);
 
                 Updated(transferred, size, percent);
             }

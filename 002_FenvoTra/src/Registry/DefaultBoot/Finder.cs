@@ -14,7 +14,7 @@ namespace FenvoTra.Registry.DefaultBoot
         /// <returns>Controlset names in HKLM/SYSTEM/ or empty</returns>
         internal List<string> FindDefaultRegistryNamespaces(Stream registryContent)
         {
-            if (registryContent == null) throw new ArgumentNullException("Registry content is null", "registryContent");
+            if (registryContent == null) throw new ArgumentNullException("registryContent", "Registry content is null");
             // Disposes the hive but not the stream passed in.
             using (RegistryHive hive = new RegistryHive(registryContent))
             {

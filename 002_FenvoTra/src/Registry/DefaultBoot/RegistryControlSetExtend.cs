@@ -14,9 +14,9 @@ namespace FenvoTra.Registry.DefaultBoot
         public static List<RegistryKeyValue> GetExtendedKeysList(Stream regContent, List<RegistryKeyValue> regKeys)
         {
             if (regContent == null)
-                throw new ArgumentNullException("RegContent must not be null", "regContent");
+                throw new ArgumentNullException("regContent", "RegContent must not be null");
             if (regKeys == null)
-                throw new ArgumentNullException("RegKeys must not be null", "regKeys");
+                throw new ArgumentNullException("regKeys", "RegKeys must not be null");
             if (regKeys.Count < 1)
                 throw new ArgumentException("RegKeys must not be empty", "regKeys");
             Finder defBootControlSetFinder = new Finder();
@@ -34,11 +34,11 @@ namespace FenvoTra.Registry.DefaultBoot
         public static List<RegistryKeyValue> GetExtendedKeysList(List<string> prefixesList, List<RegistryKeyValue> regKeys)
         {
             if (prefixesList == null)
-                throw new ArgumentNullException("Prefixes list must not be null", "prefixesList");
+                throw new ArgumentNullException("prefixesList", "Prefixes list must not be null");
             if (prefixesList.Count < 1)
                 throw new ArgumentException("Prefixes list must not be empty", "prefixesList");
             if (regKeys == null)
-                throw new ArgumentNullException("RegKeys must not be null or empty", "regKeys");
+                throw new ArgumentNullException("regKeys", "RegKeys must not be null or empty");
             if (regKeys.Count < 1)
                 throw new ArgumentException("RegKeys must not be empty", "regKeys");
 
@@ -71,9 +71,9 @@ namespace FenvoTra.Registry.DefaultBoot
         private static string ChangePrefix(string regKeyName, string regKeyNamePrefix)
         {
             if (string.IsNullOrEmpty(regKeyName))
-                throw new ArgumentNullException("regKeyName must not be null or empty", "regKeyName");
+                throw new ArgumentNullException("regKeyName", "regKeyName must not be null or empty");
             if (string.IsNullOrEmpty(regKeyNamePrefix))
-                throw new ArgumentNullException("regKeyNamePrefix must not be null or empty", "regKeyNamePrefix");
+                throw new ArgumentNullException("regKeyNamePrefix", "regKeyNamePrefix must not be null or empty");
             // Keeps everything from the first separator on, so "ControlSet001\Services\x" with
             // prefix "ControlSet002" becomes "ControlSet002\Services\x"; a name with no separator
             // becomes the prefix alone.
