@@ -57,13 +57,11 @@ namespace Tests
         {
             using (TempDir dir = new TempDir())
             {
-                string config = Path.Combine(dir.Path, "Windows", "System32", "config");
-                Directory.CreateDirectory(config);
-                File.WriteAllBytes(Path.Combine(config, "SYSTEM"), Helpers.Hive);
+                File.WriteAllBytes(dir["SYSTEM"], Helpers.Hive);
                 File.WriteAllText(dir["m.json"], Helpers.Metadata.Replace("'Start'}]}", @"'Start'},
                     {'Key':'HKEY_LOCAL_MACHINE\\SYSTEM\\Select','Value':'Current'},{'Key':'HKEY_LOCAL_MACHINE\\SYSTEM\\Select','Value':'Default'}]}"));
 
-                string output = Helpers.Run("edit-registry", "--metadata-path=" + dir["m.json"], "--image-path=" + dir.Path);
+                string output = Helpers.Run("edit-registry", "--metadata-path=" + dir["m.json"], "--image-path=" + dir.Path, "--registry-path=SYSTEM");
 
                 Assert.Contains("Select FoundAndUpdated", output);
                 Assert.Contains(@"ControlSet002\services\atapi FoundAndUpdated", output);
