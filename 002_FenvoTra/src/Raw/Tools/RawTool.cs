@@ -453,11 +453,9 @@ namespace FenvoTra.Raw.Tools {
 
             long contentPosition = vhdxContent.Position;
             try {
-                DiscUtils.Vhdx.DiskImageFileInfo info = new DiscUtils.Vhdx.DiskImageFile(vhdxContent).Information;
-                long contentOffset = Value.Zero;
-                long contentLength = info.DiskSize;
+                long contentOffset;
                 // The raw data starts at the first payload block, as GetFromVhdxStream reads it.
-                DiscUtils.Vhdx.Utils.GetRawSize(vhdxContent, out contentOffset);
+                long contentLength = DiscUtils.Vhdx.Utils.GetRawSize(vhdxContent, out contentOffset);
 
                 if (content.Length > contentLength) content.SetLength(contentLength);
 
