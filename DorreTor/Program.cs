@@ -40,14 +40,14 @@ namespace DorreTor
     /// Returns the first argument as the command name and replaces args with the rest, so an
     /// argument list of one leaves args empty.
     /// </summary>
-    private static string _GetParameters(ref string[] args)
+    private static string _TakeCommandName(ref string[] args)
     {
       var command = args[Value.Zero];
       if (args.Length > Value.One)
       {
-        var args2 = new string[args.Length - Value.One];
-        Array.Copy(args, Value.One, args2, Value.Zero, args2.Length);
-        args = args2;
+        var rest = new string[args.Length - Value.One];
+        Array.Copy(args, Value.One, rest, Value.Zero, rest.Length);
+        args = rest;
       }
       else args = new string[Value.Zero];
 
@@ -86,7 +86,7 @@ namespace DorreTor
         return;
       }
 
-      var commandName = _GetParameters(ref args);
+      var commandName = _TakeCommandName(ref args);
 
       var commandIndex = _GetCommandIndex(commandName);
 

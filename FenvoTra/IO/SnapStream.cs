@@ -62,10 +62,10 @@ namespace FenvoTra.IO
             if (buffer == null)
                 throw new Exception("Empty buffer");
 
-            int bBufferSize = buffer.Length - bufferOffset;
+            int bufferSize = buffer.Length - bufferOffset;
 
-            if (bBufferSize < checkSize)
-                throw new Exception(string.Format("Buffer is too small: {0} should be: {1}", bBufferSize, checkSize));
+            if (bufferSize < checkSize)
+                throw new Exception(string.Format("Buffer is too small: {0} should be: {1}", bufferSize, checkSize));
         }
 
         /// <summary>
@@ -105,12 +105,11 @@ namespace FenvoTra.IO
 
         private int readBlockSize()
         {
-            int blockSizeBits = BLOCK_SIZE_BYTES;
-            byte[] blockSizeBinary = new byte[blockSizeBits];
+            byte[] blockSizeBinary = new byte[BLOCK_SIZE_BYTES];
             _writer.Position = SIGNATURE_BYTES.Length;
-            int blockSizeRead = StreamTool.ReadBlock(_writer, blockSizeBinary, 0, blockSizeBits);
-            if (blockSizeRead < blockSizeBits)
-                throw new Exception(string.Format("Can not read block size. Bytes read: {0} instead of: {1}", blockSizeRead, blockSizeBits));
+            int blockSizeRead = StreamTool.ReadBlock(_writer, blockSizeBinary, 0, BLOCK_SIZE_BYTES);
+            if (blockSizeRead < BLOCK_SIZE_BYTES)
+                throw new Exception(string.Format("Can not read block size. Bytes read: {0} instead of: {1}", blockSizeRead, BLOCK_SIZE_BYTES));
             return BitConverter.ToInt32(blockSizeBinary, 0);
         }
 
@@ -122,15 +121,14 @@ namespace FenvoTra.IO
         {
             checkBlockNumber(blockNumber);
 
-            int blockNumberBits = BLOCK_NUMBER_BYTES;
-            checkBuffer(_blockBuffer, 0, blockNumberBits);
+            checkBuffer(_blockBuffer, 0, BLOCK_NUMBER_BYTES);
 
             _writer.Position = this.getBlockAllocationPosition(blockNumber);
 
-            int blockAllocationRead = StreamTool.ReadBlock(_writer, _blockBuffer, 0, blockNumberBits);
+            int blockAllocationRead = StreamTool.ReadBlock(_writer, _blockBuffer, 0, BLOCK_NUMBER_BYTES);
 
-            if (blockAllocationRead < blockNumberBits)
-                throw new Exception(string.Format("Can not read block size. Bytes read: {0} instead of: {1}", blockAllocationRead, blockNumberBits));
+            if (blockAllocationRead < BLOCK_NUMBER_BYTES)
+                throw new Exception(string.Format("Can not read block size. Bytes read: {0} instead of: {1}", blockAllocationRead, BLOCK_NUMBER_BYTES));
 
             return BitConverter.ToInt64(_blockBuffer, 0);
         }
@@ -268,8 +266,8 @@ namespace FenvoTra.IO
         {
             try
             {
-                string exsistingSignature = readSignature();
-                if (exsistingSignature == SIGNATURE_STRING)
+                string existingSignature = readSignature();
+                if (existingSignature == SIGNATURE_STRING)
                     return readBlockSize();
             }
             catch (Exception e)

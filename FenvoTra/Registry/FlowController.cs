@@ -62,8 +62,8 @@ namespace FenvoTra.Registry
                             try
                             {
                                 regFile = FileManager.OpenFileFromNtfs(ntfsFs, registryPath, FileMode.Open, FileAccess.ReadWrite);
-                                Dictionary<string, EEditRegistryResult> edits = editRegistryStream(regFile, regKeys, out Exception[] _exceptions);
-                                if (_exceptions != null) allExceptions.AddRange(_exceptions);
+                                Dictionary<string, EEditRegistryResult> edits = editRegistryStream(regFile, regKeys, out Exception[] volumeExceptions);
+                                if (volumeExceptions != null) allExceptions.AddRange(volumeExceptions);
                                 if (edits != null)
                                 {
                                     // A second volume that holds the same key path replaces the

@@ -29,7 +29,7 @@ namespace FenvoTra.Registry
         {
             IEnumerator<RegistryKey> subKey = hive.Root.SubKeys.GetEnumerator(), subSubKey = null;
             string fullPath = string.Empty;
-            bool levelKeyName = false, found = false;
+            bool updated = false, found = false;
             EEditRegistryResult retVal = EEditRegistryResult.Error;
 
             foreach (string levelName in regLevels(regKey.RegKeyName))
@@ -54,7 +54,7 @@ namespace FenvoTra.Registry
                         if ((int)subKey.Current.GetValue(regKey.KeyValueName) != regKey.KeyValueToSet || forceEdit)
                         {
                             subKey.Current.SetValue(regKey.KeyValueName, regKey.KeyValueToSet);
-                            levelKeyName = true;
+                            updated = true;
                         }
                         break;
                     }
@@ -69,12 +69,12 @@ namespace FenvoTra.Registry
                     subSubKey = null;
                 }
                 else if (!found) retVal = EEditRegistryResult.NotFound;
-                else if (!levelKeyName & found) retVal = EEditRegistryResult.FoundAndNotUpdated;
-                else if (levelKeyName & found) retVal = EEditRegistryResult.FoundAndUpdated;
+                else if (!updated & found) retVal = EEditRegistryResult.FoundAndNotUpdated;
+                else if (updated & found) retVal = EEditRegistryResult.FoundAndUpdated;
                 else throw new Exception("Current subkey: " + subKey.Current.Name + Environment.NewLine +
                                          "full path     : " + fullPath + Environment.NewLine +
                                          "found         : " + found.ToString() + Environment.NewLine +
-                                         "levelKeyName  : " + levelKeyName.ToString());
+                                         "levelKeyName  : " + updated.ToString());
             }
             return retVal;
         }
@@ -88,9 +88,9 @@ namespace FenvoTra.Registry
         /// <summary>
         /// Matches when the subkey name equals the whole requested path, ignoring case.
         /// </summary>
-        private bool lastLevel(string subKeyName, string levelName)
+        private bool lastLevel(string subKeyName, string regKeyName)
         {
-            bool equals = string.Equals(subKeyName, levelName, StringComparison.OrdinalIgnoreCase);
+            bool equals = string.Equals(subKeyName, regKeyName, StringComparison.OrdinalIgnoreCase);
             return equals;
         }
 

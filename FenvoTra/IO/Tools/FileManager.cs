@@ -78,9 +78,9 @@ namespace FenvoTra.IO.Tools
                 throw new FileNotFoundException("Path does not exist:" + path);
 
             string ext        = Path.GetExtension(path);
-            bool   itIsNormal = CheckImageExtension(ext);
+            bool   isSupported = CheckImageExtension(ext);
 
-            if (!itIsNormal)
+            if (!isSupported)
                 throw new Exception("Unsupported image extension: " + ext);
 
             Stream stream  = File.Open(path, mode, access, FileShare.Read);

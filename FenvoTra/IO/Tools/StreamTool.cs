@@ -72,11 +72,11 @@ namespace FenvoTra.IO.Tools
 
             long read        = Value.Zero;
             int  curRead;
-            long bytesToRead2;
+            long bytesLeft;
 
-            while ((bytesToRead2 = (bytesToRead == Value.Invalid ? Int64.MaxValue : bytesToRead - read)) > Value.Zero)
+            while ((bytesLeft = (bytesToRead == Value.Invalid ? Int64.MaxValue : bytesToRead - read)) > Value.Zero)
             {
-                curRead = reader.Read(tmpBuffer, Value.Zero, (bufferSize < bytesToRead2) ? bufferSize : ((int)bytesToRead2));
+                curRead = reader.Read(tmpBuffer, Value.Zero, (bufferSize < bytesLeft) ? bufferSize : ((int)bytesLeft));
                 if (curRead < Value.One)
                     break;
 

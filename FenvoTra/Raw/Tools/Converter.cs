@@ -25,20 +25,20 @@ namespace FenvoTra.Raw.Tools
             // the source already ends in .vhd.
             if (String.IsNullOrEmpty(vhdPath)) vhdPath = FenvoTra.IO.Tools.FileManager.GetPathWithExtension(rawPath, ".vhd");
 
-            bool testFirst = true;
+            bool rename = true;
             // Equal paths always force in-place mode, whatever the caller passed, because a copy
             // cannot read and write the same file.
             if (rawPath.Equals(vhdPath)) {
                 inPlace = true;
-                testFirst = false;
+                rename = false;
             }
 
             if (inPlace)
             {
                 // The file is renamed before it is opened, so the conversion rewrites the renamed
-                // file itself. When both paths are equal there is nothing to rename, so testFirst
+                // file itself. When both paths are equal there is nothing to rename, so rename
                 // stays false.
-                if (testFirst) FenvoTra.IO.Tools.FileManager.MovePath(rawPath, vhdPath);
+                if (rename) FenvoTra.IO.Tools.FileManager.MovePath(rawPath, vhdPath);
                 try
                 {
                     using (FileStream vhdfs = File.Open(vhdPath, FileMode.Open, FileAccess.ReadWrite, FileShare.Read))
@@ -61,7 +61,7 @@ namespace FenvoTra.Raw.Tools
                 {
                     // This renames the file back to its raw path, but only when it was renamed at
                     // the start of this call, and then rethrows.
-                    if (testFirst) FenvoTra.IO.Tools.FileManager.MovePath(vhdPath, rawPath);
+                    if (rename) FenvoTra.IO.Tools.FileManager.MovePath(vhdPath, rawPath);
                     throw;
                 }
             }
@@ -98,18 +98,18 @@ namespace FenvoTra.Raw.Tools
             // the source already ends in .raw.
             if (String.IsNullOrEmpty(rawPath)) rawPath = FenvoTra.IO.Tools.FileManager.GetPathWithExtension(vhdPath, ".raw");
 
-            bool testFirst = true;
+            bool rename = true;
             if (vhdPath.Equals(rawPath))
             {
                 inPlace = true;
-                testFirst = false;
+                rename = false;
             }
 
             if (inPlace)
             {
                 // This renames the file before converting it in place, which mirrors the
                 // raw-to-VHD path. No progress listener is used in this branch.
-                if (testFirst) FenvoTra.IO.Tools.FileManager.MovePath(vhdPath, rawPath);
+                if (rename) FenvoTra.IO.Tools.FileManager.MovePath(vhdPath, rawPath);
                 try
                 {
                     using (FileStream rawfs = File.Open(rawPath, FileMode.Open, FileAccess.ReadWrite, FileShare.Read))
@@ -121,7 +121,7 @@ namespace FenvoTra.Raw.Tools
                 {
                     // This renames the file back to its VHD path, but only when it was renamed at
                     // the start of this call, and then rethrows.
-                    if (testFirst) FenvoTra.IO.Tools.FileManager.MovePath(rawPath, vhdPath);
+                    if (rename) FenvoTra.IO.Tools.FileManager.MovePath(rawPath, vhdPath);
                     throw;
                 }
             }
@@ -150,16 +150,16 @@ namespace FenvoTra.Raw.Tools
             if (!File.Exists(rawPath)) throw new FileNotFoundException("RAW path does not exits: " + rawPath);
             if (String.IsNullOrEmpty(vhdxPath)) vhdxPath = FenvoTra.IO.Tools.FileManager.GetPathWithExtension(rawPath, ".vhdx");
 
-            bool testFirst = true;
+            bool rename = true;
             if (rawPath.Equals(vhdxPath))
             {
                 inPlace = true;
-                testFirst = false;
+                rename = false;
             }
 
             if (inPlace)
             {
-                if (testFirst) FenvoTra.IO.Tools.FileManager.MovePath(rawPath, vhdxPath);
+                if (rename) FenvoTra.IO.Tools.FileManager.MovePath(rawPath, vhdxPath);
                 try
                 {
                     using (FileStream vhdxfs = File.Open(vhdxPath, FileMode.Open, FileAccess.ReadWrite, FileShare.Read))
@@ -177,7 +177,7 @@ namespace FenvoTra.Raw.Tools
                 }
                 catch
                 {
-                    if (testFirst) FenvoTra.IO.Tools.FileManager.MovePath(vhdxPath, rawPath);
+                    if (rename) FenvoTra.IO.Tools.FileManager.MovePath(vhdxPath, rawPath);
                     throw;
                 }
             }
