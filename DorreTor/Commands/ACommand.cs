@@ -54,8 +54,7 @@ namespace DorreTor.Commands
       }
 
       // Runs even when result is null after "--help"; each command must accept a null result.
-      var res = ExecuteCommand(result);
-      return res;
+      return ExecuteCommand(result);
     }
   }
 }

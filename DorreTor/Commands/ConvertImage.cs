@@ -55,38 +55,30 @@ namespace DorreTor.Commands
 
     protected override void InitializeParser(Parser parser)
     {
-      var result = parser.AddParameter(new Parameter("inPath")
+      parser.AddParameter(new Parameter("inPath")
       {
         LongName = "in-path",
         Description = "Path to input image.",
         ValueDescription = "PATH"
-      });
-
-      var result2 = result.AddParameter(new Parameter("inFormat")
+      }).AddParameter(new Parameter("inFormat")
       {
         LongName = "in-format",
         Description = "Format of input image: RAW | VHD | VHDX.",
         ValueDescription = "FORMAT",
         Required = false
-      });
-
-      var result3 = result2.AddParameter(new Parameter("outPath")
+      }).AddParameter(new Parameter("outPath")
       {
         LongName = "out-path",
         Description = "Path to output image.",
         ValueDescription = "PATH",
         Required = false
-      });
-
-      var result4 = result3.AddParameter(new Parameter("outFormat")
+      }).AddParameter(new Parameter("outFormat")
       {
         LongName = "out-format",
         Description = "Format of output image: RAW | VHD | VHDX.",
         ValueDescription = "FORMAT",
         Required = false
-      });
-
-      result4.AddParameter(new Parameter("inPlace")
+      }).AddParameter(new Parameter("inPlace")
       {
         LongName = "in-place",
         Description = "Makes conversion on the same path and renames it if needed.",

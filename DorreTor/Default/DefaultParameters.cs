@@ -16,9 +16,7 @@ namespace DorreTor.Default
     /// <returns>Result object.</returns>
     public static Result Set(Parser parser, string[] args)
     {
-      var result = parser.Parse(args);
-
-      return result;
+      return parser.Parse(args);
     }
   }
 }

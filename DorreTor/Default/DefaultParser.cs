@@ -28,8 +28,8 @@ namespace DorreTor.Default
     public static void AddNonRequiredParameters()
     {
       // Both are switches, so they are never required and take no "=" value.
-      var result = Parser.AddParameter(new Parameter("help") { LongName = "help", Description = "Prints help", Switchable = true });
-      result.AddParameter(new Parameter("showParams") { LongName = "show-params", Description = "Shows used params with values", Switchable = true });
+      Parser.AddParameter(new Parameter("help") { LongName = "help", Description = "Prints help", Switchable = true })
+        .AddParameter(new Parameter("showParams") { LongName = "show-params", Description = "Shows used params with values", Switchable = true });
     }
   }
 }

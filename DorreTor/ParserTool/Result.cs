@@ -109,8 +109,7 @@ namespace DorreTor.ParserTool
       // Returns null both for a set switch and for a name with no stored values.
       if (values.Count == Value.Zero) return null;
 
-      var result = values[Value.Zero];
-      return result;
+      return values[Value.Zero];
     }
 
     /// <summary>
@@ -124,8 +123,7 @@ namespace DorreTor.ParserTool
 
       if (values == null || values.Count == Value.Zero) return null;
 
-      var result = values[Value.Zero];
-      return result;
+      return values[Value.Zero];
     }
 
     /// <summary>
@@ -135,8 +133,7 @@ namespace DorreTor.ParserTool
     /// <returns>True, if name exists in inner dictionary, false otherwise.</returns>
     public bool IsNameSet(string name)
     {
-      var result = _dict.ContainsKey(name);
-      return result;
+      return _dict.ContainsKey(name);
     }
 
     /// <summary>

@@ -82,8 +82,7 @@ namespace FenvoTra.IO
         /// </summary>
         private long getBlockAllocationPosition(long blockNumber)
         {
-            long blockAllocationOffset = SIGNATURE_BYTES.Length + BLOCK_SIZE_BYTES + (blockNumber * BLOCK_NUMBER_BYTES);
-            return blockAllocationOffset;
+            return SIGNATURE_BYTES.Length + BLOCK_SIZE_BYTES + (blockNumber * BLOCK_NUMBER_BYTES);
         }
 
         #region Read
@@ -147,9 +146,7 @@ namespace FenvoTra.IO
                 return -1;
 
             _writer.Position = _blocksStartPosition + blockAllocation + positionInBlock;
-            int read = StreamTool.ReadBlock(_writer, buffer, offset, count);
-
-            return read;
+            return StreamTool.ReadBlock(_writer, buffer, offset, count);
         }
 
         #endregion Read

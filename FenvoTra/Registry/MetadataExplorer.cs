@@ -22,8 +22,7 @@ namespace FenvoTra.Registry
             if (content == null) throw new ArgumentNullException("content", "Metadata content stream is null");
             using (StreamReader streamReader = new StreamReader(content))
             {
-                string reader = streamReader.ReadToEnd();
-                ComputerData = JsonConvert.DeserializeObject<MachineData>(reader);
+                ComputerData = JsonConvert.DeserializeObject<MachineData>(streamReader.ReadToEnd());
             }
             if (ComputerData == null) throw new NullReferenceException("Deserialized data is null");
             RegistryKeys = ComputerData.P2VRegistryEntries;

@@ -81,8 +81,7 @@ namespace FenvoTra.Registry
 
         private string[] regLevels(string regKey)
         {
-            string[] splitted = regKey.Split(new string[] { "\\" }, StringSplitOptions.RemoveEmptyEntries);
-            return splitted;
+            return regKey.Split(new string[] { "\\" }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         /// <summary>
@@ -90,8 +89,7 @@ namespace FenvoTra.Registry
         /// </summary>
         private bool lastLevel(string subKeyName, string regKeyName)
         {
-            bool equals = string.Equals(subKeyName, regKeyName, StringComparison.OrdinalIgnoreCase);
-            return equals;
+            return string.Equals(subKeyName, regKeyName, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>

@@ -10,8 +10,7 @@ namespace FenvoTra.Registry
         /// </summary>
         private static bool isConversionNeeded(string splittedRegKeyName)
         {
-            bool convert = splittedRegKeyName.Contains("HKEY");
-            return convert;
+            return splittedRegKeyName.Contains("HKEY");
         }
 
         /// <param name="regKeyNames">Input is not empty and not null</param>

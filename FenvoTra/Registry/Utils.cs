@@ -17,11 +17,9 @@ namespace FenvoTra.Registry
         internal static bool MoveNextOverride(IEnumerator<RegistryKey> subKey)
         {
             if (subKey == null) throw new ArgumentNullException("subKey", "Subkey enumerator must not be null");
-            bool retVal;
             try
-            { retVal = subKey.MoveNext(); }
+            { return subKey.MoveNext(); }
             catch (Exception) { return false; }
-            return retVal;
         }
     }
 }

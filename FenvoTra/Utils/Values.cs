@@ -51,14 +51,12 @@ namespace FenvoTra.Utils
             }
             // Whole results print with no decimals; fractional ones print with at most two
             // decimals, so 1.5 shows as "1.5" and not "1.50".
-            string i = ((divResult > (int)divResult) ? string.Format("{0:#.##}", divResult) : string.Format("{0}", divResult)) + (separate ? " " + unit : unit);
-            return i;
+            return ((divResult > (int)divResult) ? string.Format("{0:#.##}", divResult) : string.Format("{0}", divResult)) + (separate ? " " + unit : unit);
         }
 
         public static string GetFileSize(long size)
         {
-            string i = GetFileSize(size, true);
-            return i;
+            return GetFileSize(size, true);
         }
 
         /// <summary>
@@ -83,14 +81,12 @@ namespace FenvoTra.Utils
                 unit = "B";
                 divResult = size;
             }
-            string i = ((divResult > (int)divResult) ? string.Format("{0:#.##}", divResult) : string.Format("{0}", divResult)) + (separate ? " " + unit : unit);
-            return i;
+            return ((divResult > (int)divResult) ? string.Format("{0:#.##}", divResult) : string.Format("{0}", divResult)) + (separate ? " " + unit : unit);
         }
 
         public static string GetFileSizeMB(long size)
         {
-            string i = GetFileSizeMB(size, true);
-            return i;
+            return GetFileSizeMB(size, true);
         }
 
         public SizeConverter()

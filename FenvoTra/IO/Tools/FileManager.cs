@@ -92,8 +92,7 @@ namespace FenvoTra.IO.Tools
                 new SubStream(stream, Ownership.Dispose, Value.Zero, Value.Zero),
                 SparseStream.FromStream(GetRawStream(stream), Ownership.Dispose),
             };
-            stream = new ConcatStream(Ownership.Dispose, parts);
-            return stream;
+            return new ConcatStream(Ownership.Dispose, parts);
         }
 
         /// <summary>
@@ -123,7 +122,6 @@ namespace FenvoTra.IO.Tools
             if (contentSize > contentLength)
                 throw new ArgumentException("Offset + length > content size: " + contentSize + " > " + contentLength);
 
-            NtfsFileSystem ntfs;
             Stream streamToUse;
 
             if (offset > ZERO || contentSize < contentLength)
@@ -131,9 +129,7 @@ namespace FenvoTra.IO.Tools
             else
                 streamToUse = content;
 
-            ntfs = new NtfsFileSystem(streamToUse);
-
-            return ntfs;
+            return new NtfsFileSystem(streamToUse);
         }
 
         public static Stream OpenFileFromNtfs(NtfsFileSystem ntfs, string path, FileMode mode, FileAccess access)
@@ -152,8 +148,7 @@ namespace FenvoTra.IO.Tools
             if (!ntfs.FileExists(path))
                 throw new FileNotFoundException("Path not found", path);
 
-            Stream stream = ntfs.OpenFile(path, mode, access);
-            return stream;
+            return ntfs.OpenFile(path, mode, access);
         }
 
         /// <summary>

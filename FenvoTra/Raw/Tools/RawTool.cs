@@ -37,13 +37,11 @@ namespace FenvoTra.Raw.Tools {
         }
 
         public static bool IsVhdFooterValid(byte[] footer, out Exception exception) {
-            bool result = DiscUtils.Vhd.Utils.IsFooterValid(footer, out exception);
-            return result;
+            return DiscUtils.Vhd.Utils.IsFooterValid(footer, out exception);
         }
 
         public static bool IsVhdxHeaderValid(byte[] header, out Exception exception) {
-            bool result = DiscUtils.Vhdx.Utils.IsHeaderValid(header, out exception);
-            return result;
+            return DiscUtils.Vhdx.Utils.IsHeaderValid(header, out exception);
         }
 
         /// <summary>
@@ -83,9 +81,8 @@ namespace FenvoTra.Raw.Tools {
 
             long contentPosition = content.Position;
             try {
-                byte[] result;
                 int bytesToRead = (int)DiscUtils.Vhdx.Utils.GetHeaderSize(content);
-                result = new byte[bytesToRead];
+                byte[] result = new byte[bytesToRead];
                 content.Position = Value.Zero;
                 int read = StreamTool.ReadBlock(content, result, 0, bytesToRead);
                 if (read < bytesToRead) throw new IOException("VHDX header less bytes read than expected: " + read + " of " + bytesToRead);
@@ -99,13 +96,11 @@ namespace FenvoTra.Raw.Tools {
         }
 
         public static long GetRawSizeFromVhdFooter(byte[] footer) {
-            long result = DiscUtils.Vhd.Utils.GetRawSizeFromFooter(footer);
-            return result;
+            return DiscUtils.Vhd.Utils.GetRawSizeFromFooter(footer);
         }
 
         public static long GetRawSizeFromVhdxHeader(byte[] header, out long rawOffset) {
-            long result = DiscUtils.Vhdx.Utils.GetRawSizeFromHeader(header, out rawOffset);
-            return result;
+            return DiscUtils.Vhdx.Utils.GetRawSizeFromHeader(header, out rawOffset);
         }
 
         /// <summary>
@@ -113,19 +108,14 @@ namespace FenvoTra.Raw.Tools {
         /// VHD, past the header for VHDX.
         /// </summary>
         public static byte[] CreateVmdkDescription(string contentName, long contentSize, long contentOffset, string diskAdapterType) {
-            byte[] result;
             GenericDiskAdapterType diskAdapterTypeGeneric = getDiskAdapterType(diskAdapterType);
             DiscUtils.Vmdk.DiskAdapterType diskAdapterTypeVmdk = getVmdkDiskAdapterType(diskAdapterTypeGeneric);
-            result = DiscUtils.Vmdk.Utils.CreateDescriptionForRawContent(contentName, contentSize, contentOffset, diskAdapterTypeVmdk);
-            return result;
+            return DiscUtils.Vmdk.Utils.CreateDescriptionForRawContent(contentName, contentSize, contentOffset, diskAdapterTypeVmdk);
         }
 
         public static byte[] CreateVmdkDescriptionForRaw(Stream content, string contentName, string diskAdapterType) {
             if (content == null) throw new ArgumentNullException(nameof(content), "Content stream is null");
-            byte[] result;
-            long contentSize = content.Length;
-            result = CreateVmdkDescription(contentName, contentSize, Value.Zero, diskAdapterType);
-            return result;
+            return CreateVmdkDescription(contentName, content.Length, Value.Zero, diskAdapterType);
         }
 
         /// <summary>
@@ -133,22 +123,15 @@ namespace FenvoTra.Raw.Tools {
         /// </summary>
         public static byte[] CreateVmdkDescriptionForVhd(Stream content, string contentName, string diskAdapterType) {
             if (content == null) throw new ArgumentNullException(nameof(content), "Content stream is null");
-            byte[] result;
             byte[] footer = GetVhdFooter(content);
             long contentSize = GetRawSizeFromVhdFooter(footer);
-            result = CreateVmdkDescription(contentName, contentSize, Value.Zero, diskAdapterType);
-            return result;
+            return CreateVmdkDescription(contentName, contentSize, Value.Zero, diskAdapterType);
         }
 
         public static byte[] CreateVmdkDescriptionForVhdx(Stream content, string contentName, string diskAdapterType) {
             if (content == null) throw new ArgumentNullException(nameof(content), "Content stream is null");
-            byte[] result;
-            long contentOffset;
-            long contentSize;
-
-            contentSize = DiscUtils.Vhdx.Utils.GetRawSize(content, out contentOffset);
-            result = CreateVmdkDescription(contentName, contentSize, contentOffset, diskAdapterType);
-            return result;
+            long contentSize = DiscUtils.Vhdx.Utils.GetRawSize(content, out long contentOffset);
+            return CreateVmdkDescription(contentName, contentSize, contentOffset, diskAdapterType);
         }
 
         /// <summary>
@@ -156,13 +139,11 @@ namespace FenvoTra.Raw.Tools {
         /// so the layout the footer describes holds.
         /// </summary>
         public static byte[] CreateVhdFooter(long contentSize, out long appendToContent) {
-            byte[] result = DiscUtils.Vhd.Utils.CreateFooterForRawContent(contentSize, out appendToContent);
-            return result;
+            return DiscUtils.Vhd.Utils.CreateFooterForRawContent(contentSize, out appendToContent);
         }
 
         public static byte[] CreateVhdxHeader(long contentSize, out long appendToContent) {
-            byte[] result = DiscUtils.Vhdx.Utils.CreateHeaderForRawContent(contentSize, out appendToContent);
-            return result;
+            return DiscUtils.Vhdx.Utils.CreateHeaderForRawContent(contentSize, out appendToContent);
         }
 
         /// <summary>
@@ -224,9 +205,7 @@ namespace FenvoTra.Raw.Tools {
             }
             streams.Add(SparseStream.FromStream(new MemoryStream(footer), Ownership.Dispose));
 
-            Stream result = new ConcatStream(Ownership.Dispose, streams.ToArray());
-
-            return result;
+            return new ConcatStream(Ownership.Dispose, streams.ToArray());
         }
 
         /// <summary>
@@ -251,9 +230,7 @@ namespace FenvoTra.Raw.Tools {
                 streams.Add(SparseStream.FromStream(new MemoryStream(fill), Ownership.Dispose));
             }
 
-            Stream result = new ConcatStream(Ownership.Dispose, streams.ToArray());
-
-            return result;
+            return new ConcatStream(Ownership.Dispose, streams.ToArray());
         }
 
         /// <summary>
@@ -261,47 +238,27 @@ namespace FenvoTra.Raw.Tools {
         /// </summary>
         public static Stream GetFromVhdStream(Stream content) {
             if (content == null) throw new ArgumentNullException(nameof(content), "Content stream is null");
-            Stream result;
-
             byte[] footer = GetVhdFooter(content);
             long contentLength = GetRawSizeFromVhdFooter(footer);
             // VHD raw data starts at offset zero, so cutting off at the footer's raw size drops
             // the padding and the footer.
-            result = new SubStream(content, Ownership.None, Value.Zero, contentLength);
-
-            return result;
+            return new SubStream(content, Ownership.None, Value.Zero, contentLength);
         }
 
         public static Stream GetFromVhdxStream(Stream content) {
             if (content == null) throw new ArgumentNullException(nameof(content), "Content stream is null");
-            Stream result;
-            long contentOffset;
-            long contentSize;
-
-            contentSize = DiscUtils.Vhdx.Utils.GetRawSize(content, out contentOffset);
-            result = new SubStream(content, Ownership.None, contentOffset, contentSize);
-
-            return result;
+            long contentSize = DiscUtils.Vhdx.Utils.GetRawSize(content, out long contentOffset);
+            return new SubStream(content, Ownership.None, contentOffset, contentSize);
         }
 
         public static Stream GetVhdStreamFromVhdxStream(Stream content) {
             if (content == null) throw new ArgumentNullException(nameof(content), "Content stream is null");
-            Stream result;
-
-            Stream vhdx = GetFromVhdxStream(content);
-            result = GetVhdStream(vhdx);
-
-            return result;
+            return GetVhdStream(GetFromVhdxStream(content));
         }
 
         public static Stream GetVhdxStreamFromVhdStream(Stream content) {
             if (content == null) throw new ArgumentNullException(nameof(content), "Content stream is null");
-            Stream result;
-
-            Stream vhd = GetFromVhdStream(content);
-            result = GetVhdxStream(vhd);
-
-            return result;
+            return GetVhdxStream(GetFromVhdStream(content));
         }
 
         /// <summary>
@@ -498,8 +455,7 @@ namespace FenvoTra.Raw.Tools {
             byte[] data = System.Text.Encoding.UTF8.GetBytes(serialized);
 
             using (MemoryStream ms = new MemoryStream(data)) {
-                Dictionary<string, Registry.EEditRegistryResult> result = Registry.FlowController.EditRegistryKeysFromMetadata(ms, content, regPath);
-                return result;
+                return Registry.FlowController.EditRegistryKeysFromMetadata(ms, content, regPath);
             }
         }
     }
