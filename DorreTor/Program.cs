@@ -150,7 +150,7 @@ namespace DorreTor
         var bytesPerSecond = transferred - _transferredOld;
         // Ticks are 100 ns, so bytes per tick times 10,000,000 gives bytes per second; 5,000,000
         // bytes in 5,000,000 ticks is 10,000,000 B/s.
-        speed = (long)(((double)bytesPerSecond / (double)time) * 10000000);
+        speed = (long)((double)bytesPerSecond / time * TimeSpan.TicksPerSecond);
 
         if (speed < Value.Zero) speed = Value.Zero;
 

@@ -19,7 +19,7 @@ namespace DorreTor.Commands
     {
         private const Int32 DEFAULT_SECTOR_SIZE = 512;
         private const Int32 DEFAULT_SNAP_BLOCK_SIZE = 128 * 1024;
-        private const Int32 DEFAULT_PORT = 3260;
+        private const Int32 DEFAULT_PORT = ISCSISimpleServer.DEFAULT_PORT;
 
         #region IMPLEMENTATION
 
@@ -212,7 +212,7 @@ namespace DorreTor.Commands
                 .AddParameter(new Parameter("ip")
                 {
                     LongName = "ip",
-                    Description = String.Format("Ip server address. If no ip address is specified then then '{0}' is used", "127.0.0.1"),
+                    Description = String.Format("Ip server address. If no ip address is specified then then '{0}' is used", ISCSISimpleServer.DEFAULT_IP),
                     ValueDescription = "ADDRESS",
                     Required = false
                 })
@@ -226,7 +226,7 @@ namespace DorreTor.Commands
                 .AddParameter(new Parameter("iqn")
                 {
                     LongName = "iqn",
-                    Description = String.Format("IQN. If no IQN is specified then then '{0}' is used", "iqn.com.eldalin"),
+                    Description = String.Format("IQN. If no IQN is specified then then '{0}' is used", ISCSISimpleServer.DEFAULT_IQN),
                     ValueDescription = "ADDRESS",
                     Required = false
                 })
@@ -270,7 +270,7 @@ namespace DorreTor.Commands
             String ip = (String)result.GetValueNoThrow("ip");
             if (String.IsNullOrEmpty(ip))
             {
-                ip = "127.0.0.1";
+                ip = ISCSISimpleServer.DEFAULT_IP;
             }
             String port = (String)result.GetValueNoThrow("port");
             if (String.IsNullOrEmpty(port))
@@ -280,7 +280,7 @@ namespace DorreTor.Commands
             String iqn = (String)result.GetValueNoThrow("iqn");
             if (String.IsNullOrEmpty(iqn))
             {
-                iqn = "iqn.com.eldalin";
+                iqn = ISCSISimpleServer.DEFAULT_IQN;
             }
             String startTargetNumber = (String)result.GetValueNoThrow("startNumber");
             if (String.IsNullOrEmpty(startTargetNumber))

@@ -27,22 +27,22 @@ namespace FenvoTra.Utils
             if (size > SizeUnit.TB)
             {
                 unit = "TB";
-                divResult = (double)size / (double)SizeUnit.TB;
+                divResult = (double)size / SizeUnit.TB;
             }
             else if (size > SizeUnit.GB)
             {
                 unit = "GB";
-                divResult = (double)size / (double)SizeUnit.GB;
+                divResult = (double)size / SizeUnit.GB;
             }
             else if (size > SizeUnit.MB)
             {
                 unit = "MB";
-                divResult = (double)size / (double)SizeUnit.MB;
+                divResult = (double)size / SizeUnit.MB;
             }
             else if (size > SizeUnit.KB)
             {
                 unit = "KB";
-                divResult = (double)size / (double)SizeUnit.KB;
+                divResult = (double)size / SizeUnit.KB;
             }
             else
             {
@@ -69,12 +69,12 @@ namespace FenvoTra.Utils
             if (size > SizeUnit.MB)
             {
                 unit = "MB";
-                divResult = (double)size / (double)SizeUnit.MB;
+                divResult = (double)size / SizeUnit.MB;
             }
             else if (size > SizeUnit.KB)
             {
                 unit = "KB";
-                divResult = (double)size / (double)SizeUnit.KB;
+                divResult = (double)size / SizeUnit.KB;
             }
             else
             {

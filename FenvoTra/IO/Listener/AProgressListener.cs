@@ -48,7 +48,7 @@ namespace FenvoTra.IO.Listener
 
                 transferred = value;
                 // A zero size counts as complete, as in Size.
-                percent     = (byte)(size == Value.Zero ? 100 : (((float)transferred) / ((float)size))  * 100f);
+                percent     = (byte)(size == Value.Zero ? 100 : (float)transferred / size * 100f);
 
                 Updated(transferred, size, percent);
             }
@@ -68,12 +68,12 @@ namespace FenvoTra.IO.Listener
     {
         public ATimeProgressListener(long size, long interval) : base(size)
         {
-            // Converts milliseconds to DateTime ticks: 1 ms = 10,000 ticks.
-            this.interval = 10_000L * interval;
+            // Converts milliseconds to DateTime ticks.
+            this.interval = TimeSpan.TicksPerMillisecond * interval;
         }
 
         private readonly long interval;
-        public long Interval { get { return interval / 10_000L; } }
+        public long Interval { get { return interval / TimeSpan.TicksPerMillisecond; } }
 
         private long time0;
 

@@ -13,8 +13,6 @@ namespace FenvoTra.IO.Tools
     /// </summary>
     public class FileManager
     {
-        private static readonly int ZERO = 0;
-
         #region Public
 
         /// <summary>
@@ -62,7 +60,7 @@ namespace FenvoTra.IO.Tools
                 }
 
                 if (rawStream == null)
-                    rawStream = new SubStream(content, Ownership.None, ZERO, content.Length);
+                    rawStream = new SubStream(content, Ownership.None, Value.Zero, content.Length);
 
                 return rawStream;
             }
@@ -104,18 +102,18 @@ namespace FenvoTra.IO.Tools
             if (content == null)
                 throw new ArgumentNullException("content", "Content stream is null");
 
-            if (offset < ZERO)
-                throw new ArgumentException("Offset can not be < " + ZERO, "offset");
+            if (offset < Value.Zero)
+                throw new ArgumentException("Offset can not be < " + Value.Zero, "offset");
 
-            if (length == ZERO)
-                throw new ArgumentException("Length can not be = " + ZERO, "length");
+            if (length == Value.Zero)
+                throw new ArgumentException("Length can not be = " + Value.Zero, "length");
 
             long contentLength = content.Length;
             if (offset > contentLength)
                 throw new ArgumentException("Offset can not be > content size: " + offset + " > " + contentLength);
 
             // Runs after the offset check, so the derived length is never negative.
-            if (length < ZERO)
+            if (length < Value.Zero)
                 length = contentLength - offset;
 
             long contentSize = offset + length;
@@ -124,7 +122,7 @@ namespace FenvoTra.IO.Tools
 
             Stream streamToUse;
 
-            if (offset > ZERO || contentSize < contentLength)
+            if (offset > Value.Zero || contentSize < contentLength)
                 streamToUse = new SubStream(content, offset, length);
             else
                 streamToUse = content;

@@ -9,7 +9,7 @@ namespace FenvoTra.IO.Tools
         /// <summary>
         /// 64 KiB.
         /// </summary>
-        public static readonly int DEFAULT_BUFFER_SIZE = 1_024 *64;
+        public static readonly int DEFAULT_BUFFER_SIZE = 64 * SizeUnit.KB;
 
         /// <summary>
         /// Loops until count bytes are read or the stream reports end. A return below count means
