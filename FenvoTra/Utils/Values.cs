@@ -88,17 +88,10 @@ namespace FenvoTra.Utils
         {
             return GetFileSizeMB(size, true);
         }
-
-        public SizeConverter()
-        {
-        }
     }
 
     public class SizeUnit
     {
-        public SizeUnit()
-        {
-        }
         public static readonly int KB = 1024;
         public static readonly int MB = 1048576;
         public static readonly int GB = 1073741824;
@@ -110,9 +103,6 @@ namespace FenvoTra.Utils
 
     public class Value
     {
-        public Value()
-        {
-        }
         public static readonly int Invalid = -1;
         public static readonly int Zero = 0;
         public static readonly int One = 1;

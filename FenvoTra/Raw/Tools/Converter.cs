@@ -23,7 +23,7 @@ namespace FenvoTra.Raw.Tools
             if (!File.Exists(rawPath)) throw new FileNotFoundException("RAW path does not exits: " + rawPath);
             // The default target path only changes the extension, so it equals rawPath only when
             // the source already ends in .vhd.
-            if (String.IsNullOrEmpty(vhdPath)) vhdPath = FenvoTra.IO.Tools.FileManager.GetPathWithExtension(rawPath, ".vhd");
+            if (String.IsNullOrEmpty(vhdPath)) vhdPath = FileManager.GetPathWithExtension(rawPath, ".vhd");
 
             bool rename = true;
             // Equal paths always force in-place mode, whatever the caller passed, because a copy
@@ -38,7 +38,7 @@ namespace FenvoTra.Raw.Tools
                 // The file is renamed before it is opened, so the conversion rewrites the renamed
                 // file itself. When both paths are equal there is nothing to rename, so rename
                 // stays false.
-                if (rename) FenvoTra.IO.Tools.FileManager.MovePath(rawPath, vhdPath);
+                if (rename) FileManager.MovePath(rawPath, vhdPath);
                 try
                 {
                     using (FileStream vhdfs = File.Open(vhdPath, FileMode.Open, FileAccess.ReadWrite, FileShare.Read))
@@ -61,7 +61,7 @@ namespace FenvoTra.Raw.Tools
                 {
                     // This renames the file back to its raw path, but only when it was renamed at
                     // the start of this call, and then rethrows.
-                    if (rename) FenvoTra.IO.Tools.FileManager.MovePath(vhdPath, rawPath);
+                    if (rename) FileManager.MovePath(vhdPath, rawPath);
                     throw;
                 }
             }
@@ -96,7 +96,7 @@ namespace FenvoTra.Raw.Tools
             if (!File.Exists(vhdPath)) throw new FileNotFoundException("VHD path does not exits: " + vhdPath);
             // The default target path only changes the extension, so it equals vhdPath only when
             // the source already ends in .raw.
-            if (String.IsNullOrEmpty(rawPath)) rawPath = FenvoTra.IO.Tools.FileManager.GetPathWithExtension(vhdPath, ".raw");
+            if (String.IsNullOrEmpty(rawPath)) rawPath = FileManager.GetPathWithExtension(vhdPath, ".raw");
 
             bool rename = true;
             if (vhdPath.Equals(rawPath))
@@ -109,7 +109,7 @@ namespace FenvoTra.Raw.Tools
             {
                 // This renames the file before converting it in place, which mirrors the
                 // raw-to-VHD path. No progress listener is used in this branch.
-                if (rename) FenvoTra.IO.Tools.FileManager.MovePath(vhdPath, rawPath);
+                if (rename) FileManager.MovePath(vhdPath, rawPath);
                 try
                 {
                     using (FileStream rawfs = File.Open(rawPath, FileMode.Open, FileAccess.ReadWrite, FileShare.Read))
@@ -121,7 +121,7 @@ namespace FenvoTra.Raw.Tools
                 {
                     // This renames the file back to its VHD path, but only when it was renamed at
                     // the start of this call, and then rethrows.
-                    if (rename) FenvoTra.IO.Tools.FileManager.MovePath(rawPath, vhdPath);
+                    if (rename) FileManager.MovePath(rawPath, vhdPath);
                     throw;
                 }
             }
@@ -148,7 +148,7 @@ namespace FenvoTra.Raw.Tools
         {
             if (String.IsNullOrEmpty(rawPath)) throw new ArgumentException("RAW path is null or empty", nameof(rawPath));
             if (!File.Exists(rawPath)) throw new FileNotFoundException("RAW path does not exits: " + rawPath);
-            if (String.IsNullOrEmpty(vhdxPath)) vhdxPath = FenvoTra.IO.Tools.FileManager.GetPathWithExtension(rawPath, ".vhdx");
+            if (String.IsNullOrEmpty(vhdxPath)) vhdxPath = FileManager.GetPathWithExtension(rawPath, ".vhdx");
 
             bool rename = true;
             if (rawPath.Equals(vhdxPath))
@@ -159,7 +159,7 @@ namespace FenvoTra.Raw.Tools
 
             if (inPlace)
             {
-                if (rename) FenvoTra.IO.Tools.FileManager.MovePath(rawPath, vhdxPath);
+                if (rename) FileManager.MovePath(rawPath, vhdxPath);
                 try
                 {
                     using (FileStream vhdxfs = File.Open(vhdxPath, FileMode.Open, FileAccess.ReadWrite, FileShare.Read))
@@ -177,7 +177,7 @@ namespace FenvoTra.Raw.Tools
                 }
                 catch
                 {
-                    if (rename) FenvoTra.IO.Tools.FileManager.MovePath(vhdxPath, rawPath);
+                    if (rename) FileManager.MovePath(vhdxPath, rawPath);
                     throw;
                 }
             }
@@ -204,7 +204,7 @@ namespace FenvoTra.Raw.Tools
         {
             if (String.IsNullOrEmpty(vhdxPath)) throw new ArgumentException("VHDX path is null or empty", nameof(vhdxPath));
             if (!File.Exists(vhdxPath)) throw new FileNotFoundException("VHDX path does not exits: " + vhdxPath);
-            if (String.IsNullOrEmpty(rawPath)) rawPath = FenvoTra.IO.Tools.FileManager.GetPathWithExtension(vhdxPath, ".raw");
+            if (String.IsNullOrEmpty(rawPath)) rawPath = FileManager.GetPathWithExtension(vhdxPath, ".raw");
 
             if (vhdxPath.Equals(rawPath)) inPlace = true;
 
@@ -237,7 +237,7 @@ namespace FenvoTra.Raw.Tools
         {
             if (String.IsNullOrEmpty(vhdPath)) throw new ArgumentException("VHD path is null or empty", nameof(vhdPath));
             if (!File.Exists(vhdPath)) throw new FileNotFoundException("VHD path does not exits: " + vhdPath);
-            if (String.IsNullOrEmpty(vhdxPath)) vhdxPath = FenvoTra.IO.Tools.FileManager.GetPathWithExtension(vhdPath, ".vhdx");
+            if (String.IsNullOrEmpty(vhdxPath)) vhdxPath = FileManager.GetPathWithExtension(vhdPath, ".vhdx");
 
             if (File.Exists(vhdxPath)) throw new IOException("VHDX path already exists: " + vhdxPath);
             using (FileStream vhdpathfs = File.Open(vhdPath, FileMode.Open, FileAccess.Read, FileShare.Read))
@@ -263,7 +263,7 @@ namespace FenvoTra.Raw.Tools
         {
             if (String.IsNullOrEmpty(vhdxPath)) throw new ArgumentException("VHDX path is null or empty", nameof(vhdxPath));
             if (!File.Exists(vhdxPath)) throw new FileNotFoundException("VHDX path does not exits: " + vhdxPath);
-            if (String.IsNullOrEmpty(vhdPath)) vhdPath = FenvoTra.IO.Tools.FileManager.GetPathWithExtension(vhdxPath, ".vhd");
+            if (String.IsNullOrEmpty(vhdPath)) vhdPath = FileManager.GetPathWithExtension(vhdxPath, ".vhd");
 
             if (File.Exists(vhdPath)) throw new IOException("VHD path already exists: " + vhdPath);
             using (FileStream vhdxpathfs = File.Open(vhdxPath, FileMode.Open, FileAccess.Read, FileShare.Read))
@@ -290,7 +290,7 @@ namespace FenvoTra.Raw.Tools
         {
             if (String.IsNullOrEmpty(imagePath)) throw new ArgumentException("Image path is null or empty", nameof(imagePath));
             if (!File.Exists(imagePath)) throw new FileNotFoundException("Image path does not exist: " + imagePath);
-            if (String.IsNullOrEmpty(vmdkPath)) vmdkPath = FenvoTra.IO.Tools.FileManager.GetPathWithExtension(imagePath, ".vmdk");
+            if (String.IsNullOrEmpty(vmdkPath)) vmdkPath = FileManager.GetPathWithExtension(imagePath, ".vmdk");
 
             if (File.Exists(vmdkPath)) throw new IOException("VMDK path already exists: " + vmdkPath);
 
