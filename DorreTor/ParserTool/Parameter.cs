@@ -8,7 +8,7 @@ namespace DorreTor.ParserTool
   /// </summary>
   public class Parameter
   {
-    private bool @required = true;
+    private bool required = true;
     private bool switchable;
     private bool greedy;
     private List<object> values;
@@ -54,10 +54,10 @@ namespace DorreTor.ParserTool
     /// </summary>
     public bool Required
     {
-      get { return @required; }
+      get { return required; }
       // A greedy parameter is always required and a switch never is; any other value set is
       // ignored for them.
-      set { if (Greedy) @required = true; else if (Switchable) @required = false; else @required = value; }
+      set { if (Greedy) required = true; else if (Switchable) required = false; else required = value; }
     }
 
     /// <summary>
