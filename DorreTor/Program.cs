@@ -147,10 +147,10 @@ namespace DorreTor
       long speed;
       if (time > Interval)
       {
-        var bytesPerSecond = transferred - _transferredOld;
+        var bytesSinceSample = transferred - _transferredOld;
         // Ticks are 100 ns, so bytes per tick times 10,000,000 gives bytes per second; 5,000,000
         // bytes in 5,000,000 ticks is 10,000,000 B/s.
-        speed = (long)((double)bytesPerSecond / time * TimeSpan.TicksPerSecond);
+        speed = (long)((double)bytesSinceSample / time * TimeSpan.TicksPerSecond);
 
         if (speed < Value.Zero) speed = Value.Zero;
 

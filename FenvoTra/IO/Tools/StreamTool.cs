@@ -91,7 +91,7 @@ namespace FenvoTra.IO.Tools
 
         /// <summary>
         /// Shifts the data from the current position to the end of the stream forward by
-        /// bytesToMove bytes in place, after the first write of bufferToRead. Two buffers alternate
+        /// bytesToMove bytes in place, after the first write of pendingBuffer. Two buffers alternate
         /// so each chunk is read before the write that would overwrite it.
         /// </summary>
         public static long ReadAndMove(Stream reader, int bytesToMove)
@@ -109,11 +109,11 @@ namespace FenvoTra.IO.Tools
             // span.
             int bufferSize     = bytesToMove > DEFAULT_BUFFER_SIZE ? bytesToMove : DEFAULT_BUFFER_SIZE;
 
-            byte[] bufferToRead = new byte[bufferSize];
-            byte[] snapBuffer  = new byte[bufferSize];
+            byte[] pendingBuffer = new byte[bufferSize];
+            byte[] readBuffer    = new byte[bufferSize];
 
-            byte[] bufferToWrite = null;
-            bool   oddIteration = true;
+            byte[] writtenBuffer = null;
+            bool   firstIteration = true;
 
             int curRead        = Value.Zero;
 
@@ -124,7 +124,7 @@ namespace FenvoTra.IO.Tools
             while (true)
             {
                 int curBytesToMove;
-                if (oddIteration)
+                if (firstIteration)
                 {
                     curBytesToMove = bytesToMove;
                 }
@@ -134,27 +134,27 @@ namespace FenvoTra.IO.Tools
 
                     // Swaps roles: the chunk just read becomes the next to write, and the written
                     // buffer is reused for reading.
-                    bufferToRead = snapBuffer;
-                    snapBuffer   = bufferToWrite;
+                    pendingBuffer = readBuffer;
+                    readBuffer   = writtenBuffer;
                     bytesToMove  = curRead;
                 }
 
                 if (position != startPosition)
                     reader.Position = position;
 
-                curRead = StreamTool.ReadBlock(reader, snapBuffer, Value.Zero, curBytesToMove);
-                oddIteration   = false;
+                curRead = StreamTool.ReadBlock(reader, readBuffer, Value.Zero, curBytesToMove);
+                firstIteration   = false;
 
                 position      += curRead;
                 if (startPosition != position)
                     reader.Position = startPosition;
 
-                reader.Write(bufferToRead, Value.Zero, bytesToMove);
+                reader.Write(pendingBuffer, Value.Zero, bytesToMove);
 
                 startPosition += bytesToMove;
                 result        += bytesToMove;
 
-                bufferToWrite = bufferToRead;
+                writtenBuffer = pendingBuffer;
 
                 // Nothing to read?
                 if (curRead < Value.One)
@@ -163,7 +163,7 @@ namespace FenvoTra.IO.Tools
                 // Is there a gap of bytes between current write position and next read position
                 if (position < startPosition)
                 {
-                    reader.Write(snapBuffer, Value.Zero, curRead);
+                    reader.Write(readBuffer, Value.Zero, curRead);
                     result        += curRead; 
                     break;
                 }
