@@ -76,9 +76,9 @@ namespace FenvoTra.IO.Tools
                 throw new FileNotFoundException("Path does not exist:" + path);
 
             string ext        = Path.GetExtension(path);
-            bool   isSupported = CheckImageExtension(ext);
+            bool   supported  = CheckImageExtension(ext);
 
-            if (!isSupported)
+            if (!supported)
                 throw new Exception("Unsupported image extension: " + ext);
 
             Stream stream  = File.Open(path, mode, access, FileShare.Read);

@@ -410,9 +410,8 @@ namespace FenvoTra.Raw.Tools {
 
             long contentPosition = vhdxContent.Position;
             try {
-                long contentOffset;
                 // The raw data starts at the first payload block, as GetFromVhdxStream reads it.
-                long contentLength = DiscUtils.Vhdx.Utils.GetRawSize(vhdxContent, out contentOffset);
+                long contentLength = DiscUtils.Vhdx.Utils.GetRawSize(vhdxContent, out long contentOffset);
 
                 if (content.Length > contentLength) content.SetLength(contentLength);
 
